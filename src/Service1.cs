@@ -48,6 +48,8 @@ namespace FensaVan
         public Service1()
         {
             InitializeComponent();
+            ENDPOINTURL = System.Configuration.ConfigurationManager.AppSettings["ENDPOINTURL"] ?? ENDPOINTURL;
+            CREDENTIALSPATH = System.Configuration.ConfigurationManager.AppSettings["CREDENTIALSPATH"] ?? CREDENTIALSPATH;
 
             eventLog = new System.Diagnostics.EventLog();
             if (!System.Diagnostics.EventLog.SourceExists(EventLogName))

@@ -432,14 +432,11 @@ namespace FensaVan.Models
                         {
                             if (client.ReceiveBufferSize > 0)
                             {
-                                // The buffer is the full receive size and is not trimmed to the
-                                // bytes read, so the string carries trailing NUL characters. The
-                                // Contains checks below still match.
                                 Byte[] byteBuffer = new byte[client.ReceiveBufferSize];
                                 if (nServerStream.DataAvailable)
                                 {
-                                    nServerStream.Read(byteBuffer, 0, client.ReceiveBufferSize); // Feedback alınan byte dizisi (Encoderlardan) boş olmadığı anlar
-                                    string asString = Encoding.ASCII.GetString(byteBuffer);      // Byte stream e çevrilip  string e çevrildi.
+                                    int readCount = nServerStream.Read(byteBuffer, 0, client.ReceiveBufferSize); // Feedback alınan byte dizisi (Encoderlardan) boş olmadığı anlar
+                                    string asString = Encoding.ASCII.GetString(byteBuffer, 0, readCount);      // Byte stream e çevrilip  string e çevrildi.
                                     try
                                     {
                                         // Event log entries are capped at about 32766 characters,

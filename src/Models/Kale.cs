@@ -1,5 +1,3 @@
-using FensaVan.Logic;
-using FensaVan.Logic.CommandResponse;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;

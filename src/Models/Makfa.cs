@@ -9,8 +9,9 @@ namespace FensaVan.Models
 {
     /// <summary>
     /// Drives a lock whose encoder listens on IpAdress:Port; each card command opens a TCP
-    /// connection, sends one text command and closes it, while a background task relays whatever
-    /// the encoder sends back.
+    /// connection, or reuses a live one, and sends one text command; write and delete then close
+    /// it, a read leaves it open for the answer. A background task relays whatever the encoder
+    /// sends back.
     /// </summary>
     public class Makfa : DoorLockBase, IZentatorDoorLock
     {
@@ -26,13 +27,12 @@ namespace FensaVan.Models
         public System.Collections.Generic.Dictionary<string, string> httpHeaders { get; set; }
 
         /// <summary>
-        /// A copy is a normal write with the extra-card flag set, always for row 1 of the first
-        /// result set; K is ignored.
+        /// A copy is a normal write of row K with the extra-card flag set.
         /// </summary>
         public void CardCopy(JObject obj, int K)
         {
             __obj = obj;
-            CardWrite(obj, 1, true);
+            CardWrite(obj, K, true);
         }
 
         /// <summary>
@@ -49,7 +49,7 @@ namespace FensaVan.Models
                 // anything.
                 string ID = obj["ResultSets"][0][K]["ID"].ToString();
                 SendText(Client, "$kartsil", null, null);
-                Hotel_Interface_Cmd_Update(ID, "1", HotelId, "OK", loginToken);
+                PostData.Add(Guid.NewGuid().ToString(), Hotel_Interface_Cmd_Update(ID, "1", HotelId, "OK", loginToken));
                 Client.GetStream().Close();
                 Client.Close();
                 Client = null;
@@ -70,8 +70,8 @@ namespace FensaVan.Models
         }
 
         /// <summary>
-        /// The reply to "$kartoku" is not read here; it arrives through ClientOnRead and is
-        /// broadcast as raw text.
+        /// The reply to "$kartoku" is not read here; the connection stays open, and the reply
+        /// arrives through ClientOnRead and is broadcast as raw text.
         /// </summary>
         public void CardRead(JObject obj, int K)
         {
@@ -79,15 +79,10 @@ namespace FensaVan.Models
             {
                 __obj = obj;
                 Connect();
-                // An ID lookup failure lands in the catch, which leaves Client open, unlike the
-                // write and delete paths.
                 string ID = obj["ResultSets"][0][K]["ID"].ToString();
                 SendText(Client, "$kartoku", null, null);
-                Client.GetStream().Close();
-                Client.Close();
-                Client = null;
                 // The command is marked "OK" once the request is sent, not once the card is read.
-                Hotel_Interface_Cmd_Update(ID, "1", HotelId, "OK", loginToken);
+                PostData.Add(Guid.NewGuid().ToString(), Hotel_Interface_Cmd_Update(ID, "1", HotelId, "OK", loginToken));
             }
             catch (Exception ex)
             {
@@ -100,6 +95,7 @@ namespace FensaVan.Models
             try
             {
                 __obj = obj;
+                Connect();
                 // CIN and COUT are parsed with the service's current culture, so the stored text
                 // must match that culture's date format.
                 DateTime CIN = DateTime.Parse(obj["ResultSets"][0][K]["CIN"].ToString());
@@ -122,14 +118,12 @@ namespace FensaVan.Models
                 // new cards and copies.
                 if (CardCopy) { snd = snd.Replace("&odayaekkartmi=0", "&odayaekkartmi=1"); }
 
-                // Client is not connected in this method, so it relies on a connection already
-                // opened by an earlier Connect call.
                 SendText(Client, snd, null, null);
 
 
                 // Reported as prepared as soon as the command is sent; the encoder's own answer
                 // only reaches the screens through ClientOnRead.
-                Hotel_Interface_Cmd_Update(ID, "1", HotelId, "Kart Hazırlandı!", loginToken);
+                PostData.Add(Guid.NewGuid().ToString(), Hotel_Interface_Cmd_Update(ID, "1", HotelId, "Kart Hazırlandı!", loginToken));
                 Client.GetStream().Close();
                 Client.Close();
                 Client = null;
@@ -245,13 +239,11 @@ namespace FensaVan.Models
                             networkStream = client.GetStream();
                             if (client.GetStream() != null && client.ReceiveBufferSize > 0)
                             {
-                                // The whole buffer is decoded, so the text is padded with NUL
-                                // characters past the bytes actually read.
                                 byte[] buffer = new byte[client.ReceiveBufferSize];
                                 if (networkStream.DataAvailable == true)
                                 {
-                                    networkStream.Read(buffer, 0, client.ReceiveBufferSize);
-                                    string s = System.Text.Encoding.ASCII.GetString(buffer);
+                                    int count = networkStream.Read(buffer, 0, client.ReceiveBufferSize);
+                                    string s = System.Text.Encoding.ASCII.GetString(buffer, 0, count);
                                     try
                                     {
                                         // Long messages are trimmed before logging so the entry
@@ -272,13 +264,16 @@ namespace FensaVan.Models
                 }
                 catch (Exception ex)
                 {
-                    // Any exception ends the loop and the task for good; since task stays
-                    // non-null, Connect never starts another one.
+                    // Any exception, such as a command closing Client under the loop, ends the
+                    // loop; with task cleared, the next Connect starts another one. Only the
+                    // connection the loop was reading is closed and cleared: one that a command
+                    // already closed throws here, and Client, maybe a newer one, stays.
                     eventLog.WriteEntry("ClientOnRead: " + ex.Message);
+                    task = null;
                     try
                     {
-                        Client.GetStream().Close();
-                        Client.Close();
+                        client.GetStream().Close();
+                        client.Close();
                         Client = null;
                     }
                     catch (Exception)

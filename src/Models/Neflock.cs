@@ -249,8 +249,8 @@ namespace FensaVan.Models
         }
 
         /// <summary>
-        /// The room lookup posts even when the card read fails, and it filters on the card serial
-        /// as LOCKNO.
+        /// The room lookup posts even when the card read fails, and it filters on the lock number
+        /// on the card (room_no) as LOCKNO.
         /// </summary>
         public void CardRead(JObject obj, int K)
         {
@@ -265,7 +265,7 @@ namespace FensaVan.Models
                 JObject where = new JObject();
                 where["Column"] = "LOCKNO";
                 where["Operator"] = "=";
-                where["Value"] = card_snr?.ToString()?.Replace(" ", "");
+                where["Value"] = room_no?.ToString()?.Replace(" ", "");
                 JObject paging = new JObject();
                 paging["Current"] = 1;
                 paging["ItemsPerPage"] = 9999;
