@@ -177,9 +177,9 @@ namespace FensaVan.Models
                 {
                     Client = null;
                     Client = new TcpClient(IpAdress, Convert.ToInt32(Port));
-                    // Only one reader task is ever started per instance, however many connections
-                    // are made.
-                    if (task == null)
+                    // One reader task at a time follows every connection; another starts only
+                    // once it has ended, e.g. when it found no Client at its start.
+                    if (task == null || task.IsCompleted)
                     {
                         task = new System.Threading.Tasks.Task(delegate
                         {
@@ -227,47 +227,55 @@ namespace FensaVan.Models
                     // spins continuously.
                     while (true)
                     {
-                        // Rereading the field each pass lets the loop follow reconnections, since
-                        // the command methods replace Client after every command.
-                        client = this.Client;
-                        if (client == null)
-                            continue;
-                        else
+                        try
                         {
-                            if (client.Connected == false)
+                            // Rereading the field each pass lets the loop follow reconnections, since
+                            // the command methods replace Client after every command.
+                            client = this.Client;
+                            if (client == null)
                                 continue;
-                            networkStream = client.GetStream();
-                            if (client.GetStream() != null && client.ReceiveBufferSize > 0)
+                            else
                             {
-                                byte[] buffer = new byte[client.ReceiveBufferSize];
-                                if (networkStream.DataAvailable == true)
+                                if (client.Connected == false)
+                                    continue;
+                                networkStream = client.GetStream();
+                                if (client.GetStream() != null && client.ReceiveBufferSize > 0)
                                 {
-                                    int count = networkStream.Read(buffer, 0, client.ReceiveBufferSize);
-                                    string s = System.Text.Encoding.ASCII.GetString(buffer, 0, count);
-                                    try
+                                    byte[] buffer = new byte[client.ReceiveBufferSize];
+                                    if (networkStream.DataAvailable == true)
                                     {
-                                        // Long messages are trimmed before logging so the entry
-                                        // stays under the event log's size limit.
-                                        if (s.Length > 32766)
-                                            eventLog.WriteEntry("Tcp Stream: " + s.Substring(0, s.Length - 1));
-                                        else
-                                            eventLog.WriteEntry("Tcp Stream: " + s);
+                                        int count = networkStream.Read(buffer, 0, client.ReceiveBufferSize);
+                                        string s = System.Text.Encoding.ASCII.GetString(buffer, 0, count);
+                                        try
+                                        {
+                                            // Long messages are trimmed before logging so the entry
+                                            // stays under the event log's size limit.
+                                            if (s.Length > 32766)
+                                                eventLog.WriteEntry("Tcp Stream: " + s.Substring(0, s.Length - 1));
+                                            else
+                                                eventLog.WriteEntry("Tcp Stream: " + s);
+                                        }
+                                        catch { }
+                                        // __obj is the JSON of the last command sent, the only link
+                                        // between a reply and its request.
+                                        MakfaKartDurumIsle(s, this.__obj);
                                     }
-                                    catch { }
-                                    // __obj is the JSON of the last command sent, the only link
-                                    // between a reply and its request.
-                                    MakfaKartDurumIsle(s, this.__obj);
                                 }
                             }
+                        }
+                        catch (ObjectDisposedException)
+                        {
+                            // A command closed the connection under the loop; the next pass
+                            // reads Client again.
                         }
                     }
                 }
                 catch (Exception ex)
                 {
-                    // Any exception, such as a command closing Client under the loop, ends the
-                    // loop; with task cleared, the next Connect starts another one. Only the
-                    // connection the loop was reading is closed and cleared: one that a command
-                    // already closed throws here, and Client, maybe a newer one, stays.
+                    // Any other exception ends the loop; with task cleared, the next Connect
+                    // starts another one. Only the connection the loop was reading is closed and
+                    // cleared: one that a command already closed throws here, and Client, maybe a
+                    // newer one, stays.
                     eventLog.WriteEntry("ClientOnRead: " + ex.Message);
                     task = null;
                     try
