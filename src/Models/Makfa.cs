@@ -272,12 +272,11 @@ namespace FensaVan.Models
                 }
                 catch (Exception ex)
                 {
-                    // Any other exception ends the loop; with task cleared, the next Connect
-                    // starts another one. Only the connection the loop was reading is closed and
+                    // Any other exception ends the loop and the task; the next Connect starts
+                    // another one. Only the connection the loop was reading is closed and
                     // cleared: one that a command already closed throws here, and Client, maybe a
                     // newer one, stays.
                     eventLog.WriteEntry("ClientOnRead: " + ex.Message);
-                    task = null;
                     try
                     {
                         client.GetStream().Close();
