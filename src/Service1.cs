@@ -43,6 +43,8 @@ namespace FensaVan
         private string encoderAdress;
         public bool ServiceStart = false;
         public Dictionary<string, string> PosData;
+        // Held while PosData is posted, so that OnTimer and AddLog never post the same entry.
+        private readonly object postLock = new object();
         private System.ComponentModel.IContainer components = null;
 
         public Service1()
@@ -412,17 +414,18 @@ namespace FensaVan
                                 }
                             }
 
-                            foreach (var pos in PosData.ToList())
+                            lock (postLock)
+                            foreach (var pos in Pending())
                             {
                                 try
                                 {
                                     DoorLockBase.post(pos.Value, httpHeaders, "", "application/json");
                                     Thread.Sleep(100);
-                                    PosData.Remove(pos.Key);
+                                    lock (PosData) PosData.Remove(pos.Key);
                                 }
                                 catch (Exception er)
                                 {
-                                    PosData.Remove(pos.Key);
+                                    // Not posted: it stays in PosData for the next pass.
                                 }
                             }
                         }
@@ -473,18 +476,19 @@ namespace FensaVan
                                     }
                                 }
 
-                                foreach (var pos in PosData.ToList())
+                                lock (postLock)
+                                foreach (var pos in Pending())
                                 {
                                     try
                                     {
                                         DoorLockBase.post(pos.Value, httpHeaders, "", "application/json");
                                         Thread.Sleep(100);
-                                        PosData.Remove(pos.Key);
+                                        lock (PosData) PosData.Remove(pos.Key);
                                         eventLog.WriteEntry("Post successfully.");
                                     }
                                     catch (Exception er)
                                     {
-                                        PosData.Remove(pos.Key);
+                                        // Not posted: it stays in PosData for the next pass.
                                     }
                                 }
                             }
@@ -499,6 +503,16 @@ namespace FensaVan
             catch (Exception er)
             {
             }
+        }
+
+        /// <summary>
+        /// PosData's entries as they stand, read under its lock, which the drivers also take when
+        /// they add to it.
+        /// </summary>
+        private List<KeyValuePair<string, string>> Pending()
+        {
+            lock (PosData)
+                return PosData.ToList();
         }
 
         protected override void OnStop()

@@ -36,12 +36,25 @@ namespace FensaVan.Stubs
             listener.Start();
             new Thread(() =>
             {
-                while (listener.IsListening)
+                try
                 {
-                    var context = listener.GetContext();
-                    ThreadPool.QueueUserWorkItem(_ => Handle(context));
+                    while (listener.IsListening)
+                    {
+                        var context = listener.GetContext();
+                        ThreadPool.QueueUserWorkItem(_ => Handle(context));
+                    }
+                }
+                catch (Exception ex) when (ex is HttpListenerException || ex is ObjectDisposedException || ex is InvalidOperationException)
+                {
+                    // Stopped.
                 }
             }) { IsBackground = true }.Start();
+        }
+
+        /// <summary>Out of reach: it takes no requests until Start.</summary>
+        public void Stop()
+        {
+            listener.Stop();
         }
 
         public JArray Table(string name)

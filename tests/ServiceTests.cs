@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using FensaVan.Models;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -46,10 +47,47 @@ namespace FensaVan.Tests
         {
             var driver = service.UseStartedDriver();
             string record = "{\"Action\":\"Insert\",\"Object\":\"HOTEL_INTERFACE_CMD\",\"Row\":{\"RESID\":\"queued-1\"}}";
-            driver.PostData.Add(Guid.NewGuid().ToString(), record);
+            lock (driver.PostData)
+                driver.PostData.Add(Guid.NewGuid().ToString(), record);
 
             service.WaitForRows("HOTEL_INTERFACE_CMD", r => (string)r["RESID"] == "queued-1");
             ServiceFixture.WaitUntil(() => !driver.PostData.ContainsValue(record), "the queue to empty");
+        }
+
+        [Fact]
+        public void ARecordThePmsCannotTakeStaysQueuedUntilItCan()
+        {
+            var driver = service.UseStartedDriver();
+            service.Pms.Stop();
+            try
+            {
+                lock (driver.PostData)
+                    driver.PostData.Add(Guid.NewGuid().ToString(), "{\"Action\":\"Insert\",\"Object\":\"HOTEL_INTERFACE_CMD\",\"Row\":{\"RESID\":\"queued-2\"}}");
+                // Long enough for the queue task to try it at least once.
+                Thread.Sleep(5000);
+            }
+            finally
+            {
+                service.Pms.Start();
+            }
+
+            service.WaitForRows("HOTEL_INTERFACE_CMD", r => (string)r["RESID"] == "queued-2");
+        }
+
+        [Fact]
+        public void TheTimerAndTheQueueTaskPostEachRecordOnce()
+        {
+            var driver = service.UseStartedDriver();
+            lock (driver.PostData)
+                for (int i = 0; i < 3; i++)
+                    driver.PostData.Add(Guid.NewGuid().ToString(), "{\"Action\":\"Insert\",\"Object\":\"HOTEL_INTERFACE_CMD\",\"Row\":{\"RESID\":\"once-" + i + "\"}}");
+
+            // The minute's timer, firing while the queue task posts.
+            service.Service.OnTimer(null, null);
+
+            ServiceFixture.WaitUntil(() => driver.PostData.Count == 0, "the queue to empty");
+            for (int i = 0; i < 3; i++)
+                Assert.Single(service.Rows("HOTEL_INTERFACE_CMD", r => (string)r["RESID"] == "once-" + i));
         }
 
         [Fact]

@@ -725,7 +725,7 @@ namespace FensaVan.Models
 
                 string requestBody = bodyObject.ToString(Newtonsoft.Json.Formatting.None);
 
-                PostData.Add(Guid.NewGuid().ToString(), requestBody);
+                lock (PostData) PostData.Add(Guid.NewGuid().ToString(), requestBody);
                 eventLog.WriteEntry("PostData eklendi");
                 return requestBody;
             }
@@ -761,7 +761,7 @@ namespace FensaVan.Models
                 paramObject["CARDNO"] = CardNO;
                 postObject["Parameters"] = paramObject;
 
-                PostData.Add(Guid.NewGuid().ToString(), postObject.ToString());
+                lock (PostData) PostData.Add(Guid.NewGuid().ToString(), postObject.ToString());
 
             }
             catch (Exception ex)

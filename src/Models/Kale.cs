@@ -802,7 +802,7 @@ namespace FensaVan.Models
                                      ""Object"":""HOTEL_INTERFACE_CMD"",
                                      ""Row"":{""ID"":""" + Hotel_InterFace_Cmd_RegNoo + @""", ""SUCCESS"": """ + 1 + @""",""HOTELID"": """ + HotelId + @""",""RESPONSE"": ""Kart Hazırlanamadı. Result: " + RtCode + @"""},
                                      ""SelectAfterUpdate"": [""HOTELID""]}";
-            PostData.Add(Guid.NewGuid().ToString(), Data);
+            lock (PostData) PostData.Add(Guid.NewGuid().ToString(), Data);
         }
 
         /// <summary>
@@ -974,7 +974,7 @@ namespace FensaVan.Models
                 // recorded in RESPONSE, and the front desk is told.
                 if (RtCode != 0)
                 {
-                    PostData.Add(Guid.NewGuid().ToString(), Hotel_Interface_Cmd_Update(obj["ResultSets"][0][K]["ID"].ToString(), "1", HotelId, "Kart Hazırlanamadı. Result: " + RtCode, loginToken));
+                    lock (PostData) PostData.Add(Guid.NewGuid().ToString(), Hotel_Interface_Cmd_Update(obj["ResultSets"][0][K]["ID"].ToString(), "1", HotelId, "Kart Hazırlanamadı. Result: " + RtCode, loginToken));
                     webSocketSession.Broadcast("" + obj["ResultSets"][0][K]["ROOMNO"] + " Nolu oda içinkart yapılamadı. Hata kodu = " + RtCode);
                 }
                 // On success, the card ID is written to the reservation first and the command is
@@ -988,8 +988,8 @@ namespace FensaVan.Models
                                       ""Object"":""RES_NAME"",
                                       ""Row"":{""ID"":""" + obj["ResultSets"][0][K]["RESID"].ToString() + @""", ""CARDNO"": """ + KartNo + @""",""HOTELID"": """ + HotelId + @"""},
                                       ""SelectAfterUpdate"": [""HOTELID""]}";
-                    PostData.Add(Guid.NewGuid().ToString(), oJsonReturn);
-                    PostData.Add(Guid.NewGuid().ToString(), Hotel_Interface_Cmd_Update(obj["ResultSets"][0][K]["ID"].ToString(), "1", HotelId, "Kart Hazırlandı", ""));
+                    lock (PostData) PostData.Add(Guid.NewGuid().ToString(), oJsonReturn);
+                    lock (PostData) PostData.Add(Guid.NewGuid().ToString(), Hotel_Interface_Cmd_Update(obj["ResultSets"][0][K]["ID"].ToString(), "1", HotelId, "Kart Hazırlandı", ""));
                     webSocketSession.Broadcast("Kart Hazırlandı! Lütfen kartı çıkartın. Oda No: " + obj["ResultSets"][0][K]["ROOMNO"].ToString());
                     return;
                 }
@@ -1010,7 +1010,7 @@ namespace FensaVan.Models
             {
                 KartOku();
                 string result = Hotel_Interface_Cmd_Update(obj["ResultSets"][0][K]["ID"].ToString(), 1.ToString(), HotelId, "OK", loginToken);
-                PostData.Add(Guid.NewGuid().ToString(), result);
+                lock (PostData) PostData.Add(Guid.NewGuid().ToString(), result);
             }
             catch (Exception Exc)
             {
@@ -1041,7 +1041,7 @@ namespace FensaVan.Models
                 }
                 LV3_BeepOk();
                 string result = Hotel_Interface_Cmd_Update(obj["ResultSets"][0][K]["ID"].ToString(), 1.ToString(), HotelId, "OK", loginToken);
-                PostData.Add(Guid.NewGuid().ToString(), result);
+                lock (PostData) PostData.Add(Guid.NewGuid().ToString(), result);
 
                 webSocketSession.Broadcast("Kart silindi!");
             }

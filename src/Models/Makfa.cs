@@ -49,7 +49,7 @@ namespace FensaVan.Models
                 // anything.
                 string ID = obj["ResultSets"][0][K]["ID"].ToString();
                 SendText(Client, "$kartsil", null, null);
-                PostData.Add(Guid.NewGuid().ToString(), Hotel_Interface_Cmd_Update(ID, "1", HotelId, "OK", loginToken));
+                lock (PostData) PostData.Add(Guid.NewGuid().ToString(), Hotel_Interface_Cmd_Update(ID, "1", HotelId, "OK", loginToken));
                 Client.GetStream().Close();
                 Client.Close();
                 Client = null;
@@ -82,7 +82,7 @@ namespace FensaVan.Models
                 string ID = obj["ResultSets"][0][K]["ID"].ToString();
                 SendText(Client, "$kartoku", null, null);
                 // The command is marked "OK" once the request is sent, not once the card is read.
-                PostData.Add(Guid.NewGuid().ToString(), Hotel_Interface_Cmd_Update(ID, "1", HotelId, "OK", loginToken));
+                lock (PostData) PostData.Add(Guid.NewGuid().ToString(), Hotel_Interface_Cmd_Update(ID, "1", HotelId, "OK", loginToken));
             }
             catch (Exception ex)
             {
@@ -123,7 +123,7 @@ namespace FensaVan.Models
 
                 // Reported as prepared as soon as the command is sent; the encoder's own answer
                 // only reaches the screens through ClientOnRead.
-                PostData.Add(Guid.NewGuid().ToString(), Hotel_Interface_Cmd_Update(ID, "1", HotelId, "Kart Hazırlandı!", loginToken));
+                lock (PostData) PostData.Add(Guid.NewGuid().ToString(), Hotel_Interface_Cmd_Update(ID, "1", HotelId, "Kart Hazırlandı!", loginToken));
                 Client.GetStream().Close();
                 Client.Close();
                 Client = null;

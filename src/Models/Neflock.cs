@@ -185,7 +185,7 @@ namespace FensaVan.Models
                 obj2["CARDNO"] = CardNO;
                 obj1["Parameters"] = obj2;
                 if (PostData != null)
-                    PostData.Add(Guid.NewGuid().ToString(), obj1.ToString());
+                    lock (PostData) PostData.Add(Guid.NewGuid().ToString(), obj1.ToString());
             }
             catch (Exception)
             {
@@ -234,7 +234,7 @@ namespace FensaVan.Models
                 // PostData is keyed by a new GUID each time, so identical records queue twice
                 // rather than overwrite.
                 if (PostData != null)
-                    PostData.Add(Guid.NewGuid().ToString(), sql2);
+                    lock (PostData) PostData.Add(Guid.NewGuid().ToString(), sql2);
                 eventLog.WriteEntry("PostData eklendi");
 
                 return sql2;
