@@ -323,7 +323,7 @@ namespace FensaVan
             }
             catch (Exception exception)
             {
-                eventLog.WriteEntry("WebSocket server başlatılırken hata ile karşılaşıldı. Hata detayı: " + exception.Message + " WebSocket Url: " + url, EventLogEntryType.Information, eventId++);
+                eventLog.WriteEntry("WebSocket server başlatılırken hata ile karşılaşıldı. Hata detayı: " + exception.Message + " WebSocket Url: " + url, EventLogEntryType.Error, eventId++);
                 return false;
             }
         }

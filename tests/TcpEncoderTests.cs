@@ -167,12 +167,13 @@ namespace FensaVan.Tests
     public class MakfaTests : IDisposable
     {
         private readonly ServiceFixture service;
+        private readonly Makfa driver;
         private readonly Page page;
 
         public MakfaTests(ServiceFixture service)
         {
             this.service = service;
-            service.Use<Makfa>("9021");
+            driver = service.Use<Makfa>("9021");
             page = new Page();
         }
 
@@ -240,6 +241,17 @@ namespace FensaVan.Tests
             WaitForDone(command, "OK");
             Assert.Equal("$kartsil", Frames(service.MakfaEncoder).Last());
             Assert.Null(service.MakfaEncoder.Card);
+        }
+
+        [Fact]
+        public void AMessageWithNoClientGoesOutOnTheDriversConnection()
+        {
+            int frames = Frames(service.MakfaEncoder).Length;
+            driver.Connect();
+
+            driver.SendText(message: "$kartoku");
+
+            WaitUntil(() => Frames(service.MakfaEncoder).Skip(frames).Contains("$kartoku"), "the command at the encoder");
         }
     }
 

@@ -700,8 +700,8 @@ namespace FensaVan.Models
                 {
                     if (guestName.Length > 50)
                     {
-                        // Names over 50 characters keep their first 49.
-                        guestName = guestName.Substring(0, 49);
+                        // Names over 50 characters keep their first 50.
+                        guestName = guestName.Substring(0, 50);
                     }
 
                 }

@@ -318,7 +318,7 @@ namespace FensaVan.Models
                 {
                     if (guestName.Length > 50)
                     {
-                        guestName = guestName.Substring(0, 49);
+                        guestName = guestName.Substring(0, 50);
                     }
 
                 }
@@ -374,7 +374,7 @@ namespace FensaVan.Models
         {
             try
             {
-                if (!client.Connected)
+                if (client == null || !client.Connected)
                 {
                     client = Client;
                 }

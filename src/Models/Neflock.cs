@@ -208,8 +208,8 @@ namespace FensaVan.Models
                 {
                     if (guestname.Length > 50)
                     {
-                        // A guest name over 50 characters is cut to 49.
-                        guestname = guestname.Substring(0, 49);
+                        // A guest name over 50 characters is cut to 50.
+                        guestname = guestname.Substring(0, 50);
                     }
                 }
 
