@@ -1,6 +1,7 @@
 // Stand-in for the front-desk card encoder of the TCP brands (Brassco, Tesa, Makfa), a device
 // that can't be had here. It listens on 127.0.0.1, holds the one card on its reader (blank at
-// start), prints each frame it takes and answers in the brand's protocol.
+// start), prints each frame it takes and answers in the brand's protocol, one byte a character
+// (Tesa's separator '³' is 0xB3). It can be unplugged (Stop) and plugged in again (Start).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -14,10 +15,15 @@ namespace FensaVan.Stubs
 {
     public class EncoderStub
     {
-        private const char STX = '\u0002', ETX = '\u0003';
+        private const char STX = '\u0002', ETX = '\u0003', SEPARATOR = '\u00b3';
+        private static readonly Encoding Latin1 = Encoding.GetEncoding("ISO-8859-1");
         private readonly string brand;
         private readonly TcpListener listener;
+        private readonly List<TcpClient> clients = new List<TcpClient>();
         private int cardCount;
+
+        /// <summary>How many connections it has taken so far.</summary>
+        public int Connections { get; private set; }
 
         /// <summary>The frames taken so far, in order. Lock it while reading it.</summary>
         public List<string> Frames { get; } = new List<string>();
@@ -36,12 +42,43 @@ namespace FensaVan.Stubs
             listener.Start();
             new Thread(() =>
             {
-                while (true)
+                try
                 {
-                    var client = listener.AcceptTcpClient();
-                    new Thread(() => Serve(client)) { IsBackground = true }.Start();
+                    while (true)
+                    {
+                        var client = listener.AcceptTcpClient();
+                        lock (clients)
+                        {
+                            clients.Add(client);
+                            Connections++;
+                        }
+                        new Thread(() => Serve(client)) { IsBackground = true }.Start();
+                    }
+                }
+                catch (Exception ex) when (ex is SocketException || ex is ObjectDisposedException)
+                {
+                    // Stopped.
                 }
             }) { IsBackground = true }.Start();
+        }
+
+        /// <summary>Unplugged: it drops its connections and takes none until Start.</summary>
+        public void Stop()
+        {
+            listener.Stop();
+            lock (clients)
+            {
+                clients.ForEach(c => c.Close());
+                clients.Clear();
+            }
+        }
+
+        /// <summary>Sends a frame of its own to every connection, as when a card is read on it.</summary>
+        public void Send(string text)
+        {
+            var bytes = Latin1.GetBytes(Frame(text));
+            lock (clients)
+                clients.ForEach(c => c.GetStream().Write(bytes, 0, bytes.Length));
         }
 
         private void Serve(TcpClient client)
@@ -54,7 +91,7 @@ namespace FensaVan.Stubs
             {
                 while ((count = stream.Read(buffer, 0, buffer.Length)) > 0)
                 {
-                    pending += Encoding.ASCII.GetString(buffer, 0, count);
+                    pending += Latin1.GetString(buffer, 0, count);
                     foreach (string frame in TakeFrames(ref pending))
                     {
                         string answer;
@@ -66,7 +103,7 @@ namespace FensaVan.Stubs
                         Console.WriteLine("Encoder <- " + Printable(frame) + (answer == null ? "" : "\n        -> " + Printable(answer)));
                         if (answer != null)
                         {
-                            var bytes = Encoding.ASCII.GetBytes(answer);
+                            var bytes = Latin1.GetBytes(answer);
                             stream.Write(bytes, 0, bytes.Length);
                         }
                     }
@@ -109,7 +146,11 @@ namespace FensaVan.Stubs
                 case "Brassco":
                     return Brassco(Regex.Matches(frame, "<([^>]*)>").Cast<Match>().Select(m => m.Groups[1].Value).ToArray());
                 case "Tesa":
-                    return Tesa(frame.Substring(frame.IndexOf(STX) + 1, frame.IndexOf(ETX) - frame.IndexOf(STX) - 1).Split('?'));
+                    // The check character is the XOR of the bytes from after STX through ETX.
+                    string text = frame.Substring(frame.IndexOf(STX) + 1, frame.IndexOf(ETX) - frame.IndexOf(STX));
+                    if (frame[frame.Length - 1] != Check(text))
+                        return null;
+                    return Tesa(text.TrimEnd(ETX).Split(SEPARATOR));
                 default:
                     return Makfa(frame.Substring(1).Split('&'));
             }
@@ -154,8 +195,17 @@ namespace FensaVan.Stubs
                 return null;
             WriteCard("", fields[4], fields[10], fields[11]);
             Card["CARDNO"] = fields[14];
-            string reply = "?" + fields[1] + "?" + fields[4] + "?" + ETX;
-            return STX + reply + (char)reply.Aggregate(0, (lrc, c) => lrc ^ c);
+            return Frame(SEPARATOR + fields[1] + SEPARATOR + fields[4] + SEPARATOR);
+        }
+
+        private static string Frame(string text)
+        {
+            return STX + text + ETX + Check(text + ETX);
+        }
+
+        private static char Check(string text)
+        {
+            return (char)Latin1.GetBytes(text).Aggregate(0, (lrc, b) => lrc ^ b);
         }
 
         /// <summary>fields: the command, then name=value pairs.</summary>

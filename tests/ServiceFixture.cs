@@ -143,6 +143,33 @@ namespace FensaVan.Tests
                 Thread.Sleep(100);
             }
         }
+
+        /// <summary>
+        /// Unplugs the encoder and sends the command until the page is told that it failed, sends
+        /// it once more and waits while the driver's reader finds the encoder still down, then plugs
+        /// the encoder in again.
+        /// </summary>
+        public static void Outage(EncoderStub encoder, Page page, JObject command, Func<string, bool> failed)
+        {
+            encoder.Stop();
+            try
+            {
+                bool told = false;
+                for (int i = 0; i < 10 && !told; i++)
+                {
+                    page.Send(command);
+                    for (string message; !told && (message = page.Receive(1)) != null; )
+                        told = failed(message);
+                }
+                Assert.True(told, "no failure reported while the encoder was down");
+                page.Send(command);
+                Thread.Sleep(1500);
+            }
+            finally
+            {
+                encoder.Start();
+            }
+        }
     }
 
     /// <summary>A PMS page's WebSocket connection to the service.</summary>

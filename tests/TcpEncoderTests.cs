@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Text;
 using FensaVan.Models;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -99,6 +98,16 @@ namespace FensaVan.Tests
         }
 
         [Fact]
+        public void TheReaderReconnectsOnceTheEncoderIsBack()
+        {
+            int logins = Frames(service.BrasscoEncoder).Count(f => f.Contains("<LOGIN>"));
+            Outage(service.BrasscoEncoder, page, Command("READCARD", "5001"), m => m.StartsWith("SendText Err"));
+
+            WaitUntil(() => Frames(service.BrasscoEncoder).Count(f => f.Contains("<LOGIN>")) > logins, "the reader to log in again");
+            WriteCard("CIN", "Ada Lovelace");
+        }
+
+        [Fact]
         public void ACardToEraseFirstIsErasedAndWrittenAgain()
         {
             int frames = Frames(service.BrasscoEncoder).Length;
@@ -134,13 +143,12 @@ namespace FensaVan.Tests
         public void CheckInSendsANewCardFrame()
         {
             page.Send(Command("CIN", "5001", "Tesa Guest"));
+            // The encoder answers only a frame whose check character fits its bytes.
             page.WaitFor("Kart Hazırlandı!");
 
-            // The separator '³' goes out as '?'; the check character is taken over the UTF-16 text.
-            string text = ("|CN1|1|E|105| | | |||14050324|12070324|||" + driver.CreateCardNo("1", "1", "105", "5001") + "|").Replace("|", "³") + "\u0003";
-            char check = (char)Encoding.Unicode.GetBytes(text).Aggregate(0, (lrc, b) => lrc ^ b);
-            Assert.Contains(Encoding.ASCII.GetString(Encoding.ASCII.GetBytes("\u0002" + text + check)), Frames(service.TesaEncoder));
             service.WaitForRows("HOTEL_INTERFACE_CMD", r => (string)r["GUESTNAME"] == "Tesa Guest" && (string)r["CMDTYPE"] == "CIN");
+            string frame = Frames(service.TesaEncoder).Last();
+            Assert.Equal("³CN1³1³E³105³ ³ ³ ³³³14050324³12070324³³³0001010500005001³", frame.Substring(1, frame.IndexOf('\u0003') - 1));
         }
 
         [Fact]
@@ -149,7 +157,27 @@ namespace FensaVan.Tests
             page.Send(Command("COPYCARD", "5001"));
 
             page.WaitFor("Kart Hazırlandı!");
-            Assert.StartsWith("\u0002?CC1?1?E?105?", Frames(service.TesaEncoder).Last());
+            Assert.StartsWith("³CC1³1³E³105³", Frames(service.TesaEncoder).Last().Substring(1));
+        }
+
+        [Fact]
+        public void ACardReadOnTheEncoderIsShown()
+        {
+            service.TesaEncoder.Send("³LT|³1³105³³³³³³³³ 12070324³");
+
+            page.WaitFor("Kart Bilgileri: </br>Oda No: 105 </br>Çıkış Saati: 12 </br>Çıkış Tarihi: 07.03.2024 </br>");
+        }
+
+        [Fact]
+        public void TheReaderReconnectsOnceTheEncoderIsBack()
+        {
+            Assert.True(driver.Connect());
+            int connections = service.TesaEncoder.Connections;
+            Outage(service.TesaEncoder, page, Command("CIN", "5001"), m => !m.Contains("refused"));
+
+            WaitUntil(() => service.TesaEncoder.Connections > connections, "the reader to connect again");
+            page.Send(Command("CIN", "5001"));
+            page.WaitFor("Kart Hazırlandı!");
         }
 
         [Theory]

@@ -327,7 +327,8 @@ namespace FensaVan.Models
                 }
                 catch (Exception ex)
                 {
-                    webSocketSession.Broadcast(ex.Message);
+                    // The reader reconnects before any page may have opened a session.
+                    webSocketSession?.Broadcast(ex.Message);
                 }
             }
             return Client.Connected;
@@ -420,42 +421,53 @@ namespace FensaVan.Models
                     if (!nServerStream.CanRead) return;
                     while (true)
                     {
-                        if (!client.Connected)
+                        try
                         {
-                            ReConnect();
-                            client = Client;
-                            Thread.Sleep(1000);
-                        }
-
-                        nServerStream = client.GetStream();
-                        if (client.GetStream() != null)
-                        {
-                            if (client.ReceiveBufferSize > 0)
+                            if (!client.Connected)
                             {
-                                Byte[] byteBuffer = new byte[client.ReceiveBufferSize];
-                                if (nServerStream.DataAvailable)
+                                // While the encoder stays down, try again after each pause.
+                                ReConnect();
+                                client = Client;
+                                Thread.Sleep(1000);
+                                continue;
+                            }
+
+                            nServerStream = client.GetStream();
+                            if (client.GetStream() != null)
+                            {
+                                if (client.ReceiveBufferSize > 0)
                                 {
-                                    int readCount = nServerStream.Read(byteBuffer, 0, client.ReceiveBufferSize); // Feedback alınan byte dizisi (Encoderlardan) boş olmadığı anlar
-                                    string asString = Encoding.ASCII.GetString(byteBuffer, 0, readCount);      // Byte stream e çevrilip  string e çevrildi.
-                                    try
+                                    Byte[] byteBuffer = new byte[client.ReceiveBufferSize];
+                                    if (nServerStream.DataAvailable)
                                     {
-                                        // Event log entries are capped at about 32766 characters,
-                                        // so longer payloads are shortened before writing.
-                                        if (asString.Length > (32766))
-                                            eventLog.WriteEntry("Tcp Stream: " + asString.Substring(0, asString.Length - 1));
-                                        else
-                                            eventLog.WriteEntry("Tcp Stream: " + asString);
+                                        int readCount = nServerStream.Read(byteBuffer, 0, client.ReceiveBufferSize); // Feedback alınan byte dizisi (Encoderlardan) boş olmadığı anlar
+                                        string asString = Encoding.ASCII.GetString(byteBuffer, 0, readCount);      // Byte stream e çevrilip  string e çevrildi.
+                                        try
+                                        {
+                                            // Event log entries are capped at about 32766 characters,
+                                            // so longer payloads are shortened before writing.
+                                            if (asString.Length > (32766))
+                                                eventLog.WriteEntry("Tcp Stream: " + asString.Substring(0, asString.Length - 1));
+                                            else
+                                                eventLog.WriteEntry("Tcp Stream: " + asString);
+
+                                        }
+                                        catch { }
+
+
+                                        // Replies are paired with __obj, the last command's data, not
+                                        // with the request that produced them.
+                                        BrasscoKartDurumIsle(asString, __obj);  // stringe çevrilen cevap işlemesi ile birlikte 
 
                                     }
-                                    catch { }
-
-
-                                    // Replies are paired with __obj, the last command's data, not
-                                    // with the request that produced them.
-                                    BrasscoKartDurumIsle(asString, __obj);  // stringe çevrilen cevap işlemesi ile birlikte 
-
                                 }
                             }
+                        }
+                        catch (Exception e) when (e is ObjectDisposedException || e is NullReferenceException)
+                        {
+                            // A command reconnecting closed this connection under the loop, and a
+                            // closed TcpClient throws even on Connected; go on with the new one.
+                            client = Client;
                         }
                     }
 
@@ -602,9 +614,9 @@ namespace FensaVan.Models
                     string roomNo = "";
 
                     // Splitting on '<' leaves an empty first piece, so with i starting at 1 the
-                    // fields are: 2 START, 3 READALL, 4 OK, 5 onward data. Positions 4 through 8
-                    // are read as shown, so _roomno gets the "OK>" piece cleaned to "OK". Fewer
-                    // than 7 pieces is reported as a blank card.
+                    // fields are: 2 READALL, 3 OK, 4 the card number, 5 onward the card's data;
+                    // replies carry no START, as "<CHECKIN><OK><12345>" above shows. Fewer than 7
+                    // pieces is reported as a blank card.
                     var arr = s.Split('<');
                     int i = 0;
                     string result = "";
