@@ -48,19 +48,21 @@ namespace FensaVan.Tests
             page.Send(Command("READCARD", "5002"));
 
             string nl = Environment.NewLine;
-            page.WaitFor("Cin Time: 24-03-05 14:00" + nl + "Cout Time: 24-03-07 12:00" + nl + "Room No: 106" + nl + "Lock No: 1106" + nl);
+            page.WaitFor("Cin Time: 2024-03-05 14:00:00" + nl + "Cout Time: 2024-03-07 12:00:00" + nl + "Room No: 106" + nl + "Lock No: 1106" + nl);
         }
 
         [Fact]
         public void DeleteCardLeavesABlankCard()
         {
             WriteCard("Alan Turing", "201", "2201");
+            WaitUntil(() => driver.PostData.Count == 0, "the card's records at the PMS");
 
             page.Send(Command("DELETECARD", "5002"));
             page.WaitFor("Kart Silindi!");
             page.Send(Command("READCARD", "5002"));
 
             page.WaitFor("Geçersiz kart!");
+            WaitUntil(() => service.Cards("5002").Length == 0, "the cancelled card to leave the reservation");
         }
 
         [Fact]
@@ -139,6 +141,15 @@ namespace FensaVan.Tests
 
             page.WaitFor("Unmatched Authorized Code");
             AssertNothingQueued(Id(command));
+        }
+
+        [Fact]
+        public void ACommandWithNoLockNumberIsMarkedAtThePms()
+        {
+            var command = Command("CIN", "5001");
+
+            Assert.False(driver.LockNoControl(command, 0));
+            Assert.Single(service.Rows("HOTEL_INTERFACE_CMD", r => (string)r["ID"] == Id(command)));
         }
 
         [Theory]

@@ -197,11 +197,13 @@ namespace FensaVan.Models
                 LockType = Convert.ToInt16(ReadExeIni(HotelId, "EASYPMS", "DOORLOCK", "Com Port Number", "5"));
 
                 s = LV4_InitializeSystem(LockType);
-                // A failing initialize or auth call is only translated, and the result is
+                // A failing initialize is reported and leaves Baglandi false, so the next card
+                // call tries again. A failing auth call is only translated, and the result is
                 // discarded, so execution continues and Baglandi is still set to true.
                 if (s != 0)
                 {
-                    HataIsle(s, "Lisans");
+                    webSocketSession?.Broadcast(HataIsle(s, "Lisans"));
+                    return false;
                 }
                 string RegCodeStr;
                 RegCodeStr = ReadExeIni(HotelId, "EASYPMS", "KaleKilit", "Lisans Kodu", "xxxx-xxxx-xxxx-xxxx");
@@ -807,8 +809,7 @@ namespace FensaVan.Models
 
         /// <summary>
         /// Returns false when no lock number has been resolved yet and reports it at once. That
-        /// failure is posted directly instead of being queued, and the request text has no closing
-        /// brace.
+        /// failure is posted directly instead of being queued.
         /// </summary>
         public bool LockNoControl(JObject obj, int K)
         {
@@ -820,7 +821,7 @@ namespace FensaVan.Models
                                      ""Action"":""Update"",
                                      ""Object"":""HOTEL_INTERFACE_CMD"",
                                      ""Row"":{""ID"":""" + Hotel_InterFace_Cmd_RegNoo + @""", ""SUCCESS"": """ + 1 + @""",""HOTELID"": """ + HotelId + @""",""RESPONSE"": ""Kart Hazırlanamadı. Result: " + RtCode + @"""},
-                                     ""SelectAfterUpdate"": [""HOTELID""]", null, "", "application/json");
+                                     ""SelectAfterUpdate"": [""HOTELID""]}", null, "", "application/json");
                 webSocketSession.Broadcast("" + obj["ResultSets"][0][K]["ROOMNO"] + " Nolu Oda Kapı Kilit Oda Tanımlarında Yok! ");
                 return false;
             }
@@ -1123,11 +1124,11 @@ namespace FensaVan.Models
                     {
                         // Each line is one "key:value" pair. A line without ':' makes x[1] throw,
                         // and a repeated key makes ToDictionary throw. Either aborts the read into
-                        // the catch. A value that itself contains ':' (such as a time) keeps only
-                        // the part before the second colon.
+                        // the catch. A value that itself contains ':' (such as a time) is kept
+                        // whole, as only the first colon splits.
                         Kayit = (kartBilgisiArray[j]).Split(new string[] { "\r\n" }, StringSplitOptions.None)
                                .Where(x => x != null)
-                               .Select(x => x.Split(':'))
+                               .Select(x => x.Split(new[] { ':' }, 2))
                                .ToDictionary(x => x[0], x => x[1]);
 
                         // Fields after the "Open Kith Room Amount" line are ignored, so room and

@@ -169,6 +169,8 @@ namespace FensaVan.Models
                 else
                 {
                     snd1 = "CARDNO"; snd2 = CardNO;
+                    // A cancelled card is unlinked: an empty number clears the reservation's cards.
+                    CardNO = "";
                 }
 
                 // Any card number over 50 characters is cut to 49.
@@ -258,8 +260,9 @@ namespace FensaVan.Models
             {
                 StringBuilder card_snr = new StringBuilder();
                 StringBuilder room_no = new StringBuilder();
-                StringBuilder checkin_time = new StringBuilder();
-                StringBuilder checkout_time = new StringBuilder();
+                // The SDK writes the times in full, "yyyy-MM-dd HH:mm:ss" and its NUL.
+                StringBuilder checkin_time = new StringBuilder(32);
+                StringBuilder checkout_time = new StringBuilder(32);
 
                 int iret = TP_ReadGuestCard(card_snr, room_no, checkin_time, checkout_time);
                 JObject where = new JObject();

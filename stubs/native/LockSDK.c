@@ -1,7 +1,7 @@
 /* Stand-in for Neflock's encoder SDK (LockSDK.dll), a device that can't be had here. It holds the
-   one card on the reader, blank at start; only the calls that the service makes. Each text buffer
-   that the service hands in holds 16 bytes: at most 15 characters and the NUL, so times are kept
-   in a short form ("2024-03-05 14:00:00" is "24-03-05 14:00"). */
+   one card on the reader, blank at start; only the calls that the service makes. Like the SDK, it
+   writes into the caller's buffers without knowing their size: an 8-digit serial, the lock number
+   and the times as given, "yyyy-MM-dd HH:mm:ss". */
 #include <stdio.h>
 #include <string.h>
 
@@ -9,12 +9,7 @@
 
 static int blank = 1;
 static unsigned serial = 0x3A5C1000;
-static char card_serial[16], room[16], checkin[16], checkout[16];
-
-static void short_time(char *to, const char *time)
-{
-    snprintf(to, 16, "%.14s", strlen(time) > 2 ? time + 2 : time);
-}
+static char card_serial[16], room[16], checkin[32], checkout[32];
 
 int TP_Configuration(short lock_type)
 {
@@ -25,8 +20,8 @@ int TP_MakeGuestCard(char *card_snr, const char *room_no, const char *checkin_ti
 {
     snprintf(card_serial, sizeof card_serial, "%08X", ++serial);
     snprintf(room, sizeof room, "%s", room_no);
-    short_time(checkin, checkin_time);
-    short_time(checkout, checkout_time);
+    snprintf(checkin, sizeof checkin, "%s", checkin_time);
+    snprintf(checkout, sizeof checkout, "%s", checkout_time);
     blank = 0;
     strcpy(card_snr, card_serial);
     return 1;
