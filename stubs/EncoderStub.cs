@@ -113,6 +113,8 @@ namespace FensaVan.Stubs
             {
                 // The service may close a connection right after it sends a command.
             }
+            lock (clients)
+                clients.Remove(client);
             client.Close();
         }
 
