@@ -42,8 +42,8 @@ namespace FensaVan
         private string Port;
         private string encoderAdress;
         public bool ServiceStart = false;
-        public Dictionary<string, string> PosData;
-        // Held while PosData is posted, so that OnTimer and AddLog never post the same entry.
+        public Dictionary<string, string> PostData;
+        // Held while PostData is posted, so that OnTimer and AddLog never post the same entry.
         private readonly object postLock = new object();
         private System.ComponentModel.IContainer components = null;
 
@@ -152,7 +152,7 @@ namespace FensaVan
                     t.Elapsed += new ElapsedEventHandler(this.OnTimer);
                     t.Start();
 
-                    PosData = new Dictionary<string, string>();
+                    PostData = new Dictionary<string, string>();
 
                     Type type = Type.GetType("FensaVan.Models." + ClassName);
                     zentatorDoorLock = (IZentatorDoorLock)Activator.CreateInstance(type);
@@ -165,7 +165,7 @@ namespace FensaVan
                     zentatorDoorLock.Password = Password;
                     zentatorDoorLock.ENDPOINTURL = ENDPOINTURL;
                     zentatorDoorLock.loginToken = loginToken;
-                    zentatorDoorLock.PostData = PosData;
+                    zentatorDoorLock.PostData = PostData;
                     zentatorDoorLock.Connect();
 
                     eventLog.WriteEntry("EncoderId: " + zentatorDoorLock.EncoderId + "\r\nIpAdress: " + zentatorDoorLock.IpAdress +
@@ -178,8 +178,8 @@ namespace FensaVan
                     zentatorDoorLock.httpHeaders = httpHeaders;
 
 
-                    var asd = new Task(() => { AddLog(); });
-                    asd.Start();
+                    var addLogTask = new Task(() => { AddLog(); });
+                    addLogTask.Start();
                 }
             }
             catch (Exception ex)
@@ -221,7 +221,7 @@ namespace FensaVan
                     Service1.zentatorDoorLock.webSocketSession = this.Sessions;
                     if (!string.IsNullOrEmpty(e.Data))
                     {                        
-                        string resRoomNo = "", cmdType = ""; int actionResultCode = 0;
+                        string resRoomNo = "", cmdType = ""; int rowIndex = 0;
                         var mydata = e.Data;
                         if (mydata.Count() == 0)
                         {
@@ -259,22 +259,22 @@ namespace FensaVan
 
                         if (cmdType == "CIN")
                         {
-                            Service1.zentatorDoorLock.CardWrite(resultObj, actionResultCode, false);
+                            Service1.zentatorDoorLock.CardWrite(resultObj, rowIndex, false);
                         }
 
                         else if (cmdType == "COPYCARD")
                         {
-                            Service1.zentatorDoorLock.CardCopy(resultObj, actionResultCode);
+                            Service1.zentatorDoorLock.CardCopy(resultObj, rowIndex);
                         }
 
                         else if (cmdType == "READCARD")
                         {
-                            Service1.zentatorDoorLock.CardRead(resultObj, actionResultCode);
+                            Service1.zentatorDoorLock.CardRead(resultObj, rowIndex);
                         }
 
                         else if (cmdType == "DELETECARD")
                         {
-                            Service1.zentatorDoorLock.CardDelete(resultObj, actionResultCode);
+                            Service1.zentatorDoorLock.CardDelete(resultObj, rowIndex);
                         }
 
                         else
@@ -395,9 +395,9 @@ namespace FensaVan
             {
                 try
                 {
-                    if (PosData != null)
+                    if (PostData != null)
                     {
-                        if (PosData.Count() > 0)
+                        if (PostData.Count() > 0)
                         {
                             if (DoorLockBase == null)
                             {
@@ -421,11 +421,11 @@ namespace FensaVan
                                 {
                                     DoorLockBase.post(pos.Value, httpHeaders, "", "application/json");
                                     Thread.Sleep(100);
-                                    lock (PosData) PosData.Remove(pos.Key);
+                                    lock (PostData) PostData.Remove(pos.Key);
                                 }
                                 catch (Exception er)
                                 {
-                                    // Not posted: it stays in PosData for the next pass.
+                                    // Not posted: it stays in PostData for the next pass.
                                 }
                             }
                         }
@@ -437,7 +437,7 @@ namespace FensaVan
 
                 eventLog.WriteEntry("Servis durumu: Aktif.", EventLogEntryType.Information, eventId++);
             }
-            catch (Exception asd)
+            catch (Exception)
             {
 
             }
@@ -454,12 +454,12 @@ namespace FensaVan
                 {
                     try
                     {
-                        PosData = zentatorDoorLock.PostData;
+                        PostData = zentatorDoorLock.PostData;
 
                         
-                        if (PosData != null)
+                        if (PostData != null)
                         {
-                            if (PosData.Count() > 0)
+                            if (PostData.Count() > 0)
                             {
                                 if (DoorLockBase == null)
                                 {
@@ -483,12 +483,12 @@ namespace FensaVan
                                     {
                                         DoorLockBase.post(pos.Value, httpHeaders, "", "application/json");
                                         Thread.Sleep(100);
-                                        lock (PosData) PosData.Remove(pos.Key);
+                                        lock (PostData) PostData.Remove(pos.Key);
                                         eventLog.WriteEntry("Post successfully.");
                                     }
                                     catch (Exception er)
                                     {
-                                        // Not posted: it stays in PosData for the next pass.
+                                        // Not posted: it stays in PostData for the next pass.
                                     }
                                 }
                             }
@@ -506,13 +506,13 @@ namespace FensaVan
         }
 
         /// <summary>
-        /// PosData's entries as they stand, read under its lock, which the drivers also take when
+        /// PostData's entries as they stand, read under its lock, which the drivers also take when
         /// they add to it.
         /// </summary>
         private List<KeyValuePair<string, string>> Pending()
         {
-            lock (PosData)
-                return PosData.ToList();
+            lock (PostData)
+                return PostData.ToList();
         }
 
         protected override void OnStop()

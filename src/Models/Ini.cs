@@ -22,7 +22,7 @@ namespace FensaVan.Models
             sPath = path;
         }
 
-        public void Writue(string section, string key, string value)
+        public void Write(string section, string key, string value)
         {
             WritePrivateProfileString(section, key, value, sPath);
         }

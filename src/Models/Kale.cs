@@ -93,7 +93,7 @@ namespace FensaVan.Models
         private static extern short LV4_ReadCardID(ref byte CardID);
 
         [DllImport("LevelLock.dll")]
-        private static extern short LV4_ReadData(ref byte ReaadData, ref byte ReaadKey, short SectorToRead);
+        private static extern short LV4_ReadData(ref byte ReadData, ref byte ReadKey, short SectorToRead);
 
         [DllImport("LevelLock.dll")]
         private static extern short LV4_BeepOk();
@@ -124,7 +124,7 @@ namespace FensaVan.Models
         private string cinMonth = "";
         private string cinDay = "";
         private string cinYear = "";
-        private string coutMont = "";
+        private string coutMonth = "";
         private string coutDay = "";
         private string coutYear = "";
         private string IslenecekOdano = "";
@@ -154,13 +154,13 @@ namespace FensaVan.Models
         public Dictionary<string, string> PostData { get; set; }
         private string RoomNo = "";
         private byte[] RoomNumber = new byte[4];
-        private byte[] Buffer2 = new byte[8];
-        private byte[] Buffer3 = new byte[3];
+        private byte[] Suite = new byte[8];
+        private byte[] OptionNo = new byte[3];
         private byte[] CiDate = new byte[11];
         private byte[] CoDate = new byte[11];
-        private byte[] Buffer6 = new byte[8];
+        private byte[] OpPara = new byte[8];
         private byte[] CardNumber = new byte[7];
-        private short[] numArray = new short[7];
+        private short[] PubDoor = new short[7];
         private int Sn = 0;
         private int Sl = 0;
         private string CinStr = "";
@@ -796,13 +796,13 @@ namespace FensaVan.Models
         /// </summary>
         public void Hotel_InterFace_Cmd_Update(JObject obj, int K)
         {
-            string Hotel_InterFace_Cmd_RegNoo;
+            string Hotel_InterFace_Cmd_RegNo;
             string Data;
-            Hotel_InterFace_Cmd_RegNoo = obj["ResultSets"][0][K]["ID"].ToString();
+            Hotel_InterFace_Cmd_RegNo = obj["ResultSets"][0][K]["ID"].ToString();
             Data = @"{
                                      ""Action"":""Update"",
                                      ""Object"":""HOTEL_INTERFACE_CMD"",
-                                     ""Row"":{""ID"":""" + Hotel_InterFace_Cmd_RegNoo + @""", ""SUCCESS"": """ + 1 + @""",""HOTELID"": """ + HotelId + @""",""RESPONSE"": ""Kart Hazırlanamadı. Result: " + RtCode + @"""},
+                                     ""Row"":{""ID"":""" + Hotel_InterFace_Cmd_RegNo + @""", ""SUCCESS"": """ + 1 + @""",""HOTELID"": """ + HotelId + @""",""RESPONSE"": ""Kart Hazırlanamadı. Result: " + RtCode + @"""},
                                      ""SelectAfterUpdate"": [""HOTELID""]}";
             lock (PostData) PostData.Add(Guid.NewGuid().ToString(), Data);
         }
@@ -815,12 +815,12 @@ namespace FensaVan.Models
         {
             if (IslenecekOdano == null || IslenecekOdano.Length == 0 || IslenecekOdano == "")
             {
-                string Hotel_InterFace_Cmd_RegNoo;
-                Hotel_InterFace_Cmd_RegNoo = obj["ResultSets"][0][K]["ID"].ToString();
+                string Hotel_InterFace_Cmd_RegNo;
+                Hotel_InterFace_Cmd_RegNo = obj["ResultSets"][0][K]["ID"].ToString();
                 string result = post(@"{
                                      ""Action"":""Update"",
                                      ""Object"":""HOTEL_INTERFACE_CMD"",
-                                     ""Row"":{""ID"":""" + Hotel_InterFace_Cmd_RegNoo + @""", ""SUCCESS"": """ + 1 + @""",""HOTELID"": """ + HotelId + @""",""RESPONSE"": ""Kart Hazırlanamadı. Result: " + RtCode + @"""},
+                                     ""Row"":{""ID"":""" + Hotel_InterFace_Cmd_RegNo + @""", ""SUCCESS"": """ + 1 + @""",""HOTELID"": """ + HotelId + @""",""RESPONSE"": ""Kart Hazırlanamadı. Result: " + RtCode + @"""},
                                      ""SelectAfterUpdate"": [""HOTELID""]}", null, "", "application/json");
                 webSocketSession.Broadcast("" + obj["ResultSets"][0][K]["ROOMNO"] + " Nolu Oda Kapı Kilit Oda Tanımlarında Yok! ");
                 return false;
@@ -845,7 +845,7 @@ namespace FensaVan.Models
             string IslenecekCiTarihi;
             string IslenecekCoTarihi;
             byte[] WeekBuff = new byte[11];
-            byte[] Tarih12ByteBuff = new byte[7];
+            byte[] WeekArrBuff = new byte[7];
             long iLength;
             string LiftBuff;
             string oJsonReturn;
@@ -921,22 +921,22 @@ namespace FensaVan.Models
                     EndTimeBuff[intl] = Encoding.ASCII.GetBytes(CoutStr)[intl];
                 for (i = 0; i <= 6; i++)
                 {
-                    Buffer2[i] = 0;
+                    Suite[i] = 0;
                 }
-                Buffer2[Buffer2.Count() - 1] = 0;
+                Suite[Suite.Count() - 1] = 0;
                 for (i = 0; i <= 1; i++)
                 {
-                    Buffer3[i] = 0;
+                    OptionNo[i] = 0;
                 }
                 for (i = 0; i <= 6; i++)
                 {
-                    numArray[i] = 0;
+                    PubDoor[i] = 0;
                 }
                 for (i = 0; i <= 6; i++)
                 {
-                    Buffer6[i] = 0;
+                    OpPara[i] = 0;
                 }
-                Buffer6[Buffer6.Count() - 1] = 0;
+                OpPara[OpPara.Count() - 1] = 0;
 
                 Boolean Control = false;
                 for (i = 0; i <= 10; i++)
@@ -955,20 +955,20 @@ namespace FensaVan.Models
                 }
                 CinStr = DateTime.Parse(obj["ResultSets"][0][K]["CIN"].ToString()).ToString("yyyyMMddHHmm");
                 CoutStr = DateTime.Parse(obj["ResultSets"][0][K]["COUT"].ToString()).ToString("yyyyMMddHHmm");
-                for (int intl = 0; intl < Tarih12ByteBuff.Length; intl++)
-                    Tarih12ByteBuff[intl] = 0;
+                for (int intl = 0; intl < WeekArrBuff.Length; intl++)
+                    WeekArrBuff[intl] = 0;
 
                 // Issues the guest card with the room digits and the 12-byte start and end times.
                 // Suite, public-door, option, operation and week buffers are all zeroed and the
                 // extra-room count is 0, so the card opens only the one room.
                 RtCode = LV4_IssueGuestCard(ref RoomNumber[0],
-                                            ref Buffer2[0],
-                                            ref numArray[0],
-                                            ref Buffer3[0],
+                                            ref Suite[0],
+                                            ref PubDoor[0],
+                                            ref OptionNo[0],
                                             ref StartTimeBuff[0],
                                             ref EndTimeBuff[0],
-                                            ref Buffer6[0],
-                                            ref Tarih12ByteBuff[0],
+                                            ref OpPara[0],
+                                            ref WeekArrBuff[0],
                                             0);
 
                 // On failure, the command row is still marked SUCCESS "1" and the return code is

@@ -21,7 +21,7 @@ namespace FensaVan.Models
         private string coutHour;
         private string coutMinute;
         private string coutYear;
-        private string coutMont;
+        private string coutMonth;
         private string coutDay;
 
         [DllImport("LockSDK.dll", EntryPoint = "TP_Configuration")]
@@ -94,12 +94,12 @@ namespace FensaVan.Models
                 CinStr = CIN.ToString("yyyy-MM-dd HH:mm:ss");
 
                 coutYear = COUT.Year.ToString();
-                coutMont = COUT.Month.ToString();
+                coutMonth = COUT.Month.ToString();
                 coutHour = COUT.Hour.ToString();
                 coutMinute = COUT.Minute.ToString();
-                if (coutMont.Length == 1)
+                if (coutMonth.Length == 1)
                 {
-                    coutMont = "0" + coutMont;
+                    coutMonth = "0" + coutMonth;
                 }
                 if (coutMinute.Length == 1)
                 {
@@ -179,15 +179,15 @@ namespace FensaVan.Models
                     CardNO = CardNO.Substring(0, 49);
                 }
 
-                JObject obj1 = new JObject();
-                obj1["Action"] = "Execute";
-                obj1["Object"] = "SP_RES_CREATEROOMCARD";
-                JObject obj2 = new JObject();
-                obj2["RESID"] = ResId;
-                obj2["CARDNO"] = CardNO;
-                obj1["Parameters"] = obj2;
+                JObject postObject = new JObject();
+                postObject["Action"] = "Execute";
+                postObject["Object"] = "SP_RES_CREATEROOMCARD";
+                JObject paramObject = new JObject();
+                paramObject["RESID"] = ResId;
+                paramObject["CARDNO"] = CardNO;
+                postObject["Parameters"] = paramObject;
                 if (PostData != null)
-                    lock (PostData) PostData.Add(Guid.NewGuid().ToString(), obj1.ToString());
+                    lock (PostData) PostData.Add(Guid.NewGuid().ToString(), postObject.ToString());
             }
             catch (Exception)
             {
@@ -230,16 +230,16 @@ namespace FensaVan.Models
                 insert["Object"] = "HOTEL_INTERFACE_CMD";
                 insert["Row"] = row;
                 insert["SelectAfterInsert"] = new JArray("HOTELID");
-                string sql2 = insert.ToString();
+                string requestBody = insert.ToString();
 
 
                 // PostData is keyed by a new GUID each time, so identical records queue twice
                 // rather than overwrite.
                 if (PostData != null)
-                    lock (PostData) PostData.Add(Guid.NewGuid().ToString(), sql2);
+                    lock (PostData) PostData.Add(Guid.NewGuid().ToString(), requestBody);
                 eventLog.WriteEntry("PostData eklendi");
 
-                return sql2;
+                return requestBody;
             }
 
             catch (Exception ex)
@@ -280,10 +280,10 @@ namespace FensaVan.Models
                 query["Paging"] = paging;
                 query["TotalCount"] = true;
                 // A reply that is not JSON throws here and is reported as a CardWrite error.
-                string temp = post(query.ToString(), null, "", "application/json");
-                JObject obj2 = JObject.Parse(temp);
+                string responseBody = post(query.ToString(), null, "", "application/json");
+                JObject reply = JObject.Parse(responseBody);
                 string roomnm = "";
-                JToken roomToken = obj2?.SelectToken("ResultSets[0][0].ROOMNO");
+                JToken roomToken = reply?.SelectToken("ResultSets[0][0].ROOMNO");
                 if (roomToken != null)
                 {
                     roomnm = roomToken.ToString();
