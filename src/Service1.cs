@@ -235,8 +235,7 @@ namespace FensaVan
                                 resultObj = new JObject();
                             }
 
-                            var jsonStr = mydata;
-                            resultObj = JObject.Parse(jsonStr);
+                            resultObj = JObject.Parse(mydata);
                         }
                         
                         if (resultObj == null)
@@ -309,7 +308,7 @@ namespace FensaVan
         {
             string ipAddress = "127.0.0.1";
             string port = "8019";
-            string url = "ws://" + ipAddress + "" + ":" + port;
+            string url = "ws://" + ipAddress + ":" + port;
             WebSocketServer wssv = null;
 
             try

@@ -50,8 +50,8 @@ namespace FensaVan.Models
 
             CardIsWriting = true;
            _CardCopy = true;
-           ResId = obj["ResultSets"][0][(int)K]["RESID"].ToString();
-           CmdId = obj["ResultSets"][0][(int)K]["ID"].ToString();
+           ResId = obj["ResultSets"][0][K]["RESID"].ToString();
+           CmdId = obj["ResultSets"][0][K]["ID"].ToString();
 
             __obj = obj;
             CardWrite(obj, K, true);
@@ -67,18 +67,18 @@ namespace FensaVan.Models
         /// </summary>
         public void CardDelete(JObject obj, int K)
         {
-           ResId = obj["ResultSets"][0][(int)K]["RESID"].ToString();
-           CmdId = obj["ResultSets"][0][(int)K]["ID"].ToString();
+           ResId = obj["ResultSets"][0][K]["RESID"].ToString();
+           CmdId = obj["ResultSets"][0][K]["ID"].ToString();
 
             __obj = obj;
 
 
             // The room number is sent as given. Unlike CardWrite, this path neither replaces it
             // with LOCKNO nor strips a leading zero.
-            string stringBuffer = "<START><CHECKOUT><" +  obj["ResultSets"][0][(int)K]["ROOMNO"].ToString() + "><END>";
+            string stringBuffer = "<START><CHECKOUT><" +  obj["ResultSets"][0][K]["ROOMNO"].ToString() + "><END>";
 
             SendText(Client, stringBuffer);
-            UpdateResName(obj["ResultSets"][0][(int)K]["RESID"].ToString(), "", true);
+            UpdateResName(obj["ResultSets"][0][K]["RESID"].ToString(), "", true);
             
 
 
@@ -94,8 +94,8 @@ namespace FensaVan.Models
             {
 
                 string stringBuffer = "<START><READALL><END>";
-               ResId = obj["ResultSets"][0][(int)K]["RESID"].ToString();
-               CmdId = obj["ResultSets"][0][(int)K]["ID"].ToString();
+               ResId = obj["ResultSets"][0][K]["RESID"].ToString();
+               CmdId = obj["ResultSets"][0][K]["ID"].ToString();
 
                 __obj = obj;
 
@@ -133,27 +133,27 @@ namespace FensaVan.Models
             {
                 CardIsWriting = true;
                 _CardCopy = CardCopy;
-                ResId = obj["ResultSets"][0][(int)K]["RESID"].ToString();
-                CmdId = obj["ResultSets"][0][(int)K]["ID"].ToString();
+                ResId = obj["ResultSets"][0][K]["RESID"].ToString();
+                CmdId = obj["ResultSets"][0][K]["ID"].ToString();
                 __obj = obj;
 
                 string stringBuffer = "";
 
-                string guestName = obj["ResultSets"][0][(int)K]["GUESTNAME"].ToString();
-                string roomNo = obj["ResultSets"][0][(int)K]["ROOMNO"].ToString();
-                string lockNo = obj["ResultSets"][0][(int)K]["LOCKNO"].ToString();
+                string guestName = obj["ResultSets"][0][K]["GUESTNAME"].ToString();
+                string roomNo = obj["ResultSets"][0][K]["ROOMNO"].ToString();
+                string lockNo = obj["ResultSets"][0][K]["LOCKNO"].ToString();
                 // DateTime.Parse uses the current culture, so the CIN/COUT text must match the
                 // machine's date format. Output is fixed, e.g. 2024-03-05T14:00 -> "2024.03.05
                 // 14:00".
-                DateTime CIN = DateTime.Parse(obj["ResultSets"][0][(int)K]["CIN"].ToString());
+                DateTime CIN = DateTime.Parse(obj["ResultSets"][0][K]["CIN"].ToString());
                 string cinDate = CIN.ToString("yyyy.MM.dd HH:mm");
 
-                DateTime COUT = DateTime.Parse(obj["ResultSets"][0][(int)K]["COUT"].ToString());
+                DateTime COUT = DateTime.Parse(obj["ResultSets"][0][K]["COUT"].ToString());
                 string coutDate = COUT.ToString("yyyy.MM.dd HH:mm");
 
 
-               ResId = obj["ResultSets"][0][(int)K]["RESID"].ToString();
-               CmdId = obj["ResultSets"][0][(int)K]["ID"].ToString();
+               ResId = obj["ResultSets"][0][K]["RESID"].ToString();
+               CmdId = obj["ResultSets"][0][K]["ID"].ToString();
 
 
                 // A non-empty LOCKNO takes the place of ROOMNO in the frame, so the encoder is

@@ -423,7 +423,7 @@ namespace FensaVan.Models
             int result = 0;
             for (i = 0; i <= S.Length - 1; i++)
             {
-                result ^= Convert.ToInt32(S[i]);
+                result ^= S[i];
             }
             return (byte)result;
         }

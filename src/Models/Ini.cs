@@ -34,7 +34,7 @@ namespace FensaVan.Models
         public string ReadValue(string section, string key)
         {
             StringBuilder temp = new StringBuilder(255);
-            int i = GetPrivateProfileString(section, key, "", temp, 255, sPath);
+            GetPrivateProfileString(section, key, "", temp, 255, sPath);
             return temp.ToString();
         }
     }

@@ -1010,7 +1010,7 @@ namespace FensaVan.Models
             try
             {
                 KartOku();
-                string result = Hotel_Interface_Cmd_Update(obj["ResultSets"][0][K]["ID"].ToString(), 1.ToString(), HotelId, "OK", loginToken);
+                string result = Hotel_Interface_Cmd_Update(obj["ResultSets"][0][K]["ID"].ToString(), "1", HotelId, "OK", loginToken);
                 lock (PostData) PostData.Add(Guid.NewGuid().ToString(), result);
             }
             catch (Exception Exc)
@@ -1041,14 +1041,14 @@ namespace FensaVan.Models
                     return;
                 }
                 LV3_BeepOk();
-                string result = Hotel_Interface_Cmd_Update(obj["ResultSets"][0][K]["ID"].ToString(), 1.ToString(), HotelId, "OK", loginToken);
+                string result = Hotel_Interface_Cmd_Update(obj["ResultSets"][0][K]["ID"].ToString(), "1", HotelId, "OK", loginToken);
                 lock (PostData) PostData.Add(Guid.NewGuid().ToString(), result);
 
                 webSocketSession.Broadcast("Kart silindi!");
             }
             catch (Exception Exc)
             {
-                string result2 = Hotel_Interface_Cmd_Update(obj["ResultSets"][0][K]["ID"].ToString(), 1.ToString(), HotelId, "OK", loginToken);
+                string result2 = Hotel_Interface_Cmd_Update(obj["ResultSets"][0][K]["ID"].ToString(), "1", HotelId, "OK", loginToken);
                 webSocketSession.Broadcast("Kart Silinirken Hata Oluştu! " + Exc.Message);
             }
         }

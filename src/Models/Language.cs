@@ -22,7 +22,7 @@ namespace FensaVan.Models
             string str = "";
             if (g_szLanguagePath == "")
                 Language.GetLanguagePath_Ex();
-            Models.Ini ini = new Models.Ini(Language.g_szLanguagePath);
+            Ini ini = new Ini(Language.g_szLanguagePath);
             str = ini.ReadValue("String", szID);
             if (str == "")
             {

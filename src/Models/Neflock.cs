@@ -126,7 +126,7 @@ namespace FensaVan.Models
 
                     // On a write the record is keyed by RESID and carries the serial filled in by
                     // the SDK.
-                    this.UpdateResName(obj["ResultSets"][0][K]["RESID"].ToString(), card_snr?.ToString() == null ? "" : card_snr?.ToString(), false);
+                    this.UpdateResName(obj["ResultSets"][0][K]["RESID"].ToString(), card_snr.ToString(), false);
                     webSocketSession.Broadcast("Kart hazırlandı!");
                 }
                 else
@@ -144,7 +144,7 @@ namespace FensaVan.Models
             catch (Exception ex)
             {
                 // A partly built service can have no session yet, so the broadcast is guarded.
-                if ((object)webSocketSession != null)
+                if (webSocketSession != null)
                 {
                     webSocketSession.Broadcast("CardWrite Error: " + ex.Message);
                 }
@@ -203,7 +203,6 @@ namespace FensaVan.Models
         {
             try
             {
-                string sql = "";
                 string guestname = obj["ResultSets"][0][0]["GUESTNAME"].ToString(), roomno = obj["ResultSets"][0][0]["ROOMNO"].ToString(), cin = obj["ResultSets"][0][0]["CIN"].ToString();
                 string cout = obj["ResultSets"][0][0]["COUT"].ToString(), resid = obj["ResultSets"][0][0]["RESID"].ToString(), cmdtype = obj["ResultSets"][0][0]["CMDTYPE"].ToString();
                 if (guestname != null)
@@ -268,7 +267,7 @@ namespace FensaVan.Models
                 JObject where = new JObject();
                 where["Column"] = "LOCKNO";
                 where["Operator"] = "=";
-                where["Value"] = room_no?.ToString()?.Replace(" ", "");
+                where["Value"] = room_no.ToString().Replace(" ", "");
                 JObject paging = new JObject();
                 paging["Current"] = 1;
                 paging["ItemsPerPage"] = 9999;
@@ -283,7 +282,7 @@ namespace FensaVan.Models
                 string responseBody = post(query.ToString(), null, "", "application/json");
                 JObject reply = JObject.Parse(responseBody);
                 string roomnm = "";
-                JToken roomToken = reply?.SelectToken("ResultSets[0][0].ROOMNO");
+                JToken roomToken = reply.SelectToken("ResultSets[0][0].ROOMNO");
                 if (roomToken != null)
                 {
                     roomnm = roomToken.ToString();
@@ -291,10 +290,10 @@ namespace FensaVan.Models
 
                 if (iret == 1)
                 {
-                    webSocketSession.Broadcast("Cin Time: " + checkin_time?.ToString() + Environment.NewLine +
-                                               "Cout Time: " + checkout_time?.ToString() + Environment.NewLine +
+                    webSocketSession.Broadcast("Cin Time: " + checkin_time.ToString() + Environment.NewLine +
+                                               "Cout Time: " + checkout_time.ToString() + Environment.NewLine +
                                                "Room No: " + roomnm + Environment.NewLine +
-                                               "Lock No: " + room_no?.ToString()?.Replace(" ", "")?.ToString() + Environment.NewLine);
+                                               "Lock No: " + room_no.ToString().Replace(" ", "") + Environment.NewLine);
                     AddLog_Hotel_Interface_Cmd(obj, "OK");
                 }
                 else
@@ -310,7 +309,7 @@ namespace FensaVan.Models
             }
             catch (Exception ex)
             {
-                if ((object)webSocketSession != null)
+                if (webSocketSession != null)
                 {
                     webSocketSession.Broadcast("CardWrite Error: " + ex.Message);
                 }
@@ -332,7 +331,7 @@ namespace FensaVan.Models
                 {
                     AddLog_Hotel_Interface_Cmd(obj, "OK");
                     webSocketSession.Broadcast("Kart Silindi!");
-                    this.UpdateResName(obj["ResultSets"][0][K]["RESID"].ToString(), card_snr?.ToString() == null ? "" : card_snr?.ToString(), true);
+                    this.UpdateResName(obj["ResultSets"][0][K]["RESID"].ToString(), card_snr.ToString(), true);
                 }
                 else
                 {
@@ -343,7 +342,7 @@ namespace FensaVan.Models
             }
             catch (Exception ex)
             {
-                if ((object)webSocketSession != null)
+                if (webSocketSession != null)
                 {
                     webSocketSession.Broadcast("Card Delete Error: " + ex.Message);
                 }
@@ -370,7 +369,7 @@ namespace FensaVan.Models
                 }
                 int configResult = TP_Configuration(lockType);
                 lResult = configResult == 1;
-                if ((object)webSocketSession != null)
+                if (webSocketSession != null)
                 {
                     if (!lResult)
                     {
@@ -384,7 +383,7 @@ namespace FensaVan.Models
             {
                 try
                 {
-                    if ((object)webSocketSession != null)
+                    if (webSocketSession != null)
                     {
                         webSocketSession.Broadcast("Card Connect Error: " + ex.Message);
                     }
