@@ -12,102 +12,102 @@ namespace FensaVan.Models
 {
     public class Kale : DoorLockBase, IZentatorDoorLock
     {
-        [DllImport("LevelLock.dll", CallingConvention = CallingConvention.StdCall)]
+        [DllImport(DLL_FilePath, CallingConvention = CallingConvention.StdCall)]
         public static extern short LV3_InitializeSystem(short LockType);
 
         private const string DLL_FilePath = "LevelLock.dll";
 
-        [DllImport("LevelLock.dll")]
+        [DllImport(DLL_FilePath)]
         private static extern short LV3_SetAuthCode(ref byte RegCode, short WorkSector, short ShowSectorMain, short ShowExtSector1, short ShowExtSector2, short PubDoorSector, short ExtendSector1, short ExtendSector2);
 
-        [DllImport("LevelLock.dll")]
+        [DllImport(DLL_FilePath)]
         public static extern short LV3_ReadCardID(byte[] CardID);
 
-        [DllImport("LevelLock.dll")]
+        [DllImport(DLL_FilePath)]
         public static extern short LV3_BeepOk();
 
-        [DllImport("LevelLock.dll")]
+        [DllImport(DLL_FilePath)]
         private static extern short LV3_ReadCardInfo(short lang, ref byte CardType, ref byte CardInfo);
 
-        [DllImport("LevelLock.dll")]
+        [DllImport(DLL_FilePath)]
         public static extern short LV3_IssueBlankCard();
 
-        [DllImport("LevelLock.dll")]
+        [DllImport(DLL_FilePath)]
         public static extern short LV3_IssueChiefCard();
 
-        [DllImport("LevelLock.dll")]
+        [DllImport(DLL_FilePath)]
         public static extern short LV3_IssueGuestCard(byte[] RoomPara, byte[] Suite, short[] PubDoor, byte[] OptionNO, string StartTime, string EndTime, byte[] OpPara, short ExtRoomAmt);
 
-        [DllImport("LevelLock.dll")]
+        [DllImport(DLL_FilePath)]
         private static extern short LV4_InitializeSystem(short LockType);
 
-        [DllImport("LevelLock.dll")]
+        [DllImport(DLL_FilePath)]
         private static extern short LV4_SetAuthCode(ref byte RegCode, short WorkSector, short ShowSectorMain, short ShowExtSector1, short ShowExtSector2, short PubDoorSector, short ExtendSector1, short ExtendSector2, short LiftExtNO1, short LiftExtNO2, short LiftExtNO3, short LiftExtNO4, short LiftExtNO5, short LiftExtNO6, short ParkSector);
 
-        [DllImport("LevelLock.dll")]
+        [DllImport(DLL_FilePath)]
         private static extern short LV4_ReadRoomStructure();
 
-        [DllImport("LevelLock.dll")]
+        [DllImport(DLL_FilePath)]
         private static extern short LV4_CheckIssuer();
 
-        [DllImport("LevelLock.dll")]
+        [DllImport(DLL_FilePath)]
         private static extern short LV4_CompareRegCode(ref byte OldRegCode, ref byte NewRegCode);
 
-        [DllImport("LevelLock.dll")]
+        [DllImport(DLL_FilePath)]
         private static extern short LV4_IssueChiefCard();
 
-        [DllImport("LevelLock.dll")]
+        [DllImport(DLL_FilePath)]
         private static extern short LV4_IssueBlankCard();
 
-        [DllImport("LevelLock.dll")]
+        [DllImport(DLL_FilePath)]
         private static extern short LV4_IssueGuestCard(ref byte RoomPara, ref byte Suite, ref short PubDoor, ref byte OptionNO, ref byte StartTime, ref byte EndTime, ref byte OpPara, ref byte WeekArr, short ExtRoomAmt);
 
-        [DllImport("LevelLock.dll")]
+        [DllImport(DLL_FilePath)]
         private static extern short LV4_SetGuestCardExtData(ref byte RoomPara, ref byte Suite, ref byte StartTime, ref byte OpPara, short SequenceNO);
 
-        [DllImport("LevelLock.dll")]
+        [DllImport(DLL_FilePath)]
         private static extern short LV4_GuestCardByName(ref byte RoomName, ref byte Suite, ref short PubDoor, ref byte OptionNO, ref byte StartTime, ref byte EndTime, ref byte OpPara, ref byte WeekArr, short ExtRoomAmt);
 
-        [DllImport("LevelLock.dll")]
+        [DllImport(DLL_FilePath)]
         private static extern short LV4_SetGuestCardExtByName(ref byte RoomName, ref byte Suite, ref byte StartTime, ref byte OpPara, short SequenceNO);
 
-        [DllImport("LevelLock.dll")]
+        [DllImport(DLL_FilePath)]
         private static extern short LV4_SetLift_FloorData(ref byte FloorData, ref byte DeviceNO, short TimeLimit);
 
-        [DllImport("LevelLock.dll")]
+        [DllImport(DLL_FilePath)]
         private static extern short LV4_SetParkData(ref byte IssueTime, ref byte StartTime, ref byte EndTime, ref byte ParkList, ref byte OpPara, ref byte WeekArr);
 
-        [DllImport("LevelLock.dll")]
+        [DllImport(DLL_FilePath)]
         private static extern short LV4_WriteData(ref byte WriteData, ref byte WriteKey, short SectorToWrite);
 
-        [DllImport("LevelLock.dll")]
+        [DllImport(DLL_FilePath)]
         private static extern short LV4_WriteKey(ref byte OldKey, ref byte NewKey, short SectorToWrite);
 
-        [DllImport("LevelLock.dll")]
+        [DllImport(DLL_FilePath)]
         private static extern short LV4_ReadCardInfo(short lang, ref byte CardType, ref byte CardInfo);
 
-        [DllImport("LevelLock.dll")]
+        [DllImport(DLL_FilePath)]
         private static extern short LV4_ReadCard(ref byte CardType, ref byte CardInfo);
 
-        [DllImport("LevelLock.dll")]
+        [DllImport(DLL_FilePath)]
         private static extern short LV4_ReadCardID(ref byte CardID);
 
-        [DllImport("LevelLock.dll")]
+        [DllImport(DLL_FilePath)]
         private static extern short LV4_ReadData(ref byte ReadData, ref byte ReadKey, short SectorToRead);
 
-        [DllImport("LevelLock.dll")]
+        [DllImport(DLL_FilePath)]
         private static extern short LV4_BeepOk();
 
-        [DllImport("LevelLock.dll")]
+        [DllImport(DLL_FilePath)]
         private static extern short LV4_BeepFailure();
 
-        [DllImport("LevelLock.dll")]
+        [DllImport(DLL_FilePath)]
         private static extern short LV4_BeepAlarm();
 
-        [DllImport("LevelLock.dll")]
+        [DllImport(DLL_FilePath)]
         private static extern short LV4_FreeSystem();
 
-        [DllImport("LevelLock.dll")]
+        [DllImport(DLL_FilePath)]
         private static extern short LV4_FreeRoomStructure();
 
         /// <summary>
@@ -1140,17 +1140,17 @@ namespace FensaVan.Models
                         {
                             if (item.Key == null)
                                 continue;
-                            if (item.Key == "Area")
+                            if (item.Key == Area)
                                 LockNum = item.Value;
-                            if (item.Key == "Building")
+                            if (item.Key == Building)
                                 LockNum += item.Value;
-                            if (item.Key == "Floor")
+                            if (item.Key == Floor)
                                 LockNum += item.Value;
-                            if (item.Key == "Room")
+                            if (item.Key == Room)
                                 LockNum += item.Value;
-                            if (item.Key == "Start Time")
+                            if (item.Key == StartTime)
                                 CheckInTime = item.Value;
-                            if (item.Key == "End Time")
+                            if (item.Key == EndTime)
                                 CheckOutTime = item.Value;
                             if (item.Key.Contains("Open Kith Room Amount"))
                                 break;
