@@ -132,7 +132,7 @@ namespace FensaVan
 
                     eventLog.WriteEntry("DeviceId: " + deviceId + " Ip: " + Ip + " Port: " + Port);
 
-                    ClassName = DoorLockBase.ReadExeIni(HotelId.ToString(), "EASYPMS", "DOORLOCK", "Lock Brand", "", null);
+                    ClassName = DoorLockBase.ReadExeIni(HotelId, "EASYPMS", "DOORLOCK", "Lock Brand", "", null);
                     eventLog.WriteEntry("Class Name: " + ClassName);
                     if (ClassName == null)
                     {

@@ -897,7 +897,7 @@ namespace FensaVan.Models
                     RoomNumber[0] = (byte)int.Parse(IslenecekOdano[0].ToString());
                     RoomNumber[1] = (byte)int.Parse(IslenecekOdano[1].ToString());
                     RoomNumber[2] = (byte)int.Parse(IslenecekOdano[2].ToString());
-                    RoomNumber[3] = (byte)int.Parse(IslenecekOdano.Substring(3, 2).ToString());
+                    RoomNumber[3] = (byte)int.Parse(IslenecekOdano.Substring(3, 2));
                 }
                 else
                 {
@@ -1120,7 +1120,7 @@ namespace FensaVan.Models
 
                 for (int j = 0; j < kartBilgisiArray.Length; j++)
                 {
-                    if (kartBilgisiArray[j].ToString().Length > 1)
+                    if (kartBilgisiArray[j].Length > 1)
                     {
                         // Each line is one "key:value" pair. A line without ':' makes x[1] throw,
                         // and a repeated key makes ToDictionary throw. Either aborts the read into
@@ -1133,7 +1133,7 @@ namespace FensaVan.Models
 
                         // Fields after the "Open Kith Room Amount" line are ignored, so room and
                         // time fields must appear before it.
-                        if (kartBilgisiArray[j].ToString().Contains("Open Kith Room Amount"))
+                        if (kartBilgisiArray[j].Contains("Open Kith Room Amount"))
                             break;
 
                         foreach (KeyValuePair<string, string> item in Kayit)

@@ -58,7 +58,6 @@ namespace FensaVan.Models
         {
             try
             {
-                string snd = "";
                 DateTime CIN = DateTime.Parse(obj["ResultSets"][0][K]["CIN"].ToString());
                 string id = "";
                 DateTime COUT = DateTime.Parse(obj["ResultSets"][0][K]["COUT"].ToString());
